@@ -148,10 +148,11 @@ namespace B3.HelpViewerKit
 		private void Merge(string name, IUrl masterFolder, ref XmlDocument result)
 		{
 			string _Link = XmlNodeWrapper.GetAttributeString(Root, name, null);
-			if ((_Link != null) && mFolder.AddFile(_Link).DoesFileExist())
+			IUrl _File = ((_Link == null) ? null : mFolder.AddFile(_Link));
+			if ((_File != null) && _File.DoesFileExist())
 			{
 				XmlDocument _Document = (new XmlDocument());
-				XmlDocumentWrapper.Load(_Document, mFolder.AddFile(_Link));
+				XmlDocumentWrapper.Load(_Document, _File);
 				foreach (XmlNode _Attribute in _Document.SelectNodes("//@Link"))
 				{
 					_Attribute.Value = (mFolder.AddFile(_Attribute.Value).ToRelative(masterFolder).ToString());
