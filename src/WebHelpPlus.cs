@@ -51,12 +51,12 @@ namespace Service.WebHelpPlus
 			mOutputFolder
 				= (new Url
 				(
-				Context.Request.PhysicalPath, (UrlParseOptions)0, UriKind.RelativeOrAbsolute
+				Context.Request.PhysicalPath, UrlParseOptions.None, UriKind.RelativeOrAbsolute
 				)).ToFolder().ToFolder();
 			mOutputFolderVirtualPath
 				= (new Url
 				(
-				Context.Request.FilePath, (UrlParseOptions)0, UriKind.RelativeOrAbsolute
+				Context.Request.FilePath, UrlParseOptions.None, UriKind.RelativeOrAbsolute
 				)).ToFolder().ToFolder();
 
 			// Only the first *.mcwebhelp found is loaded. If there is none, mHelpSystem stays
@@ -264,14 +264,14 @@ namespace Service.WebHelpPlus
 					String _VPath = Value.GetStringValue(_DataRow["VPath"]);
 					// The Link is taken from VPath, the indexed virtual path, and not from the
 					// physical Path used for the abstract lookup.
-					String _FileSystemPath = (new Url(_VPath, (UrlParseOptions)0, UriKind.RelativeOrAbsolute)).ToFileSystemPath();
+					String _FileSystemPath = (new Url(_VPath, UrlParseOptions.None, UriKind.RelativeOrAbsolute)).ToFileSystemPath();
 
-					IUrl _Url = (new Url(_Path, (UrlParseOptions)0, UriKind.RelativeOrAbsolute)).ToRelative(mOutputFolder);
+					IUrl _Url = (new Url(_Path, UrlParseOptions.None, UriKind.RelativeOrAbsolute)).ToRelative(mOutputFolder);
 
 					// This uses the same "/"-prefixed output-relative key as the Windows Search
 					// branch, so both branches look abstracts up the same way.
 					IUrl _AbstractLookupUrl = (new Url("/" + _Url.ToString(),
-						(UrlParseOptions)0, UriKind.RelativeOrAbsolute));
+						UrlParseOptions.None, UriKind.RelativeOrAbsolute));
 
 					String _NewAbstract = _IndexDatabase.GetAbstractText(_AbstractLookupUrl);
 					if (_NewAbstract
@@ -372,7 +372,7 @@ ORDER BY System.Search.Rank DESC
 							(" OR System.ItemPathDisplay LIKE '{0}%'", _FullPath);
 
 							// Record this folder and its corresponding virtual URL in our dictionary
-							_ExternalFolders.Add(new Url(_FullPath, (UrlParseOptions)0, UriKind.RelativeOrAbsolute), _ExternalSearchFolder);
+							_ExternalFolders.Add(new Url(_FullPath, UrlParseOptions.None, UriKind.RelativeOrAbsolute), _ExternalSearchFolder);
 						}
 
 						_ScopeFragment = _ScopeFragments.ToString();
@@ -417,7 +417,7 @@ ORDER BY System.Search.Rank DESC
 							String _Abstract = _Reader.GetValue(_Reader.GetOrdinal("System.Search.AutoSummary")) as String;
 
 							IUrl _AbsoluteResultPath = new Url(_Reader.GetString(_Reader.GetOrdinal("System.ItemPathDisplay")),
-								(UrlParseOptions)0, UriKind.RelativeOrAbsolute);
+								UrlParseOptions.None, UriKind.RelativeOrAbsolute);
 
 							IUrl _OutputFolderRelativeVirtualUrl = null;
 							// Results under the output folder get a virtual URL built from the
@@ -439,7 +439,7 @@ ORDER BY System.Search.Rank DESC
 								// leading "/", as in "/Content/Topic.htm". Its abstract replaces
 								// the Windows Search AutoSummary whenever it has one.
 								IUrl _AbstractLookupUrl = new Url("/" + _OutputFolderRelativePath.ToString(),
-									(UrlParseOptions)0, UriKind.RelativeOrAbsolute);
+									UrlParseOptions.None, UriKind.RelativeOrAbsolute);
 
 								string _NewAbstract = _IndexDatabase.GetAbstractText(_AbstractLookupUrl);
 								if (_NewAbstract

@@ -33,7 +33,7 @@ namespace B3.CoreKit
 		}
 
 		public Url(IUrl baseUrl, IUrl relativeUrl)
-			: this(baseUrl.ToString().TrimEnd('/') + "/" + relativeUrl, (UrlParseOptions)0, UriKind.RelativeOrAbsolute)
+			: this(baseUrl.ToString().TrimEnd('/') + "/" + relativeUrl, UrlParseOptions.None, UriKind.RelativeOrAbsolute)
 		{
 		}
 
@@ -41,7 +41,7 @@ namespace B3.CoreKit
 		{
 			string _Text = mText.TrimEnd('/');
 
-			return (new Url(_Text.Substring(0, _Text.LastIndexOf('/') + 1), (UrlParseOptions)0, UriKind.RelativeOrAbsolute));
+			return (new Url(_Text.Substring(0, _Text.LastIndexOf('/') + 1), UrlParseOptions.None, UriKind.RelativeOrAbsolute));
 		}
 
 		public IUrl AddFolder(string name)
@@ -51,7 +51,7 @@ namespace B3.CoreKit
 
 		public IUrl AddFile(string name)
 		{
-			return (new Url(this, new Url(name, (UrlParseOptions)0, UriKind.Relative)));
+			return (new Url(this, new Url(name, UrlParseOptions.None, UriKind.Relative)));
 		}
 
 		public string ToFileSystemPath()
@@ -61,7 +61,7 @@ namespace B3.CoreKit
 
 		public IUrl ToRelative(IUrl baseUrl)
 		{
-			return (baseUrl.IsPrefixOf(this) ? new Url(mText.Substring(baseUrl.ToString().Length), (UrlParseOptions)0, UriKind.Relative) : this);
+			return (baseUrl.IsPrefixOf(this) ? new Url(mText.Substring(baseUrl.ToString().Length), UrlParseOptions.None, UriKind.Relative) : this);
 		}
 
 		public bool IsPrefixOf(IUrl url)
@@ -212,7 +212,7 @@ namespace B3.CoreKit
 				Array.Sort(_Names, StringComparer.Ordinal);
 				foreach (string _Name in _Names)
 				{
-					_Result.Add(new Url(_Name + suffix, (UrlParseOptions)0, UriKind.Absolute));
+					_Result.Add(new Url(_Name + suffix, UrlParseOptions.None, UriKind.Absolute));
 				}
 			}
 

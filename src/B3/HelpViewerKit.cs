@@ -105,7 +105,7 @@ namespace B3.HelpViewerKit
 			UrlList _Result = (new UrlList());
 			foreach (XmlNode _Source in _Document.SelectNodes("/SearchFolders/Url/@Source"))
 			{
-				_Result.Add(new Url(_Source.Value, (UrlParseOptions)0, UriKind.Relative));
+				_Result.Add(new Url(_Source.Value, UrlParseOptions.None, UriKind.Relative));
 			}
 
 			return (_Result);
@@ -135,7 +135,7 @@ namespace B3.HelpViewerKit
 
 			if (mTempFolder == null)
 			{
-				mTempFolder = (new Url(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/", (UrlParseOptions)0, UriKind.Absolute));
+				mTempFolder = (new Url(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/", UrlParseOptions.None, UriKind.Absolute));
 				Directory.CreateDirectory(mTempFolder.ToFileSystemPath());
 			}
 
