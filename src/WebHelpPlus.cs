@@ -222,25 +222,25 @@ namespace Service.WebHelpPlus
 				_Query.SortBy = ("Rank[d]");
 				_Query.Columns = ("Rank, FileName, Path, VPath, DocTitle, Characterization");
 
-				CissoUtilClass _Nq = (new CissoUtilClass());
+				CissoUtilClass _Util = (new CissoUtilClass());
 
 				// Include <OutputFolder>\content
-				_Nq.AddScopeToQuery(_Query, mOutputFolder.AddFolder("Content").ToFileSystemPath(), "deep");
+				_Util.AddScopeToQuery(_Query, mOutputFolder.AddFolder("Content").ToFileSystemPath(), "deep");
 
 				// Include <OutputFolder>\automerge
-				_Nq.AddScopeToQuery(_Query, mOutputFolder.AddFolder("AutoMerge").ToFileSystemPath(), "deep");
+				_Util.AddScopeToQuery(_Query, mOutputFolder.AddFolder("AutoMerge").ToFileSystemPath(), "deep");
 
 				// Include <OutputFolder>\autosearch
-				_Nq.AddScopeToQuery(_Query, mOutputFolder.AddFolder("AutoSearch").ToFileSystemPath(), "deep");
+				_Util.AddScopeToQuery(_Query, mOutputFolder.AddFolder("AutoSearch").ToFileSystemPath(), "deep");
 
 				// Include <OutputFolder>\subsystems
-				_Nq.AddScopeToQuery(_Query, mOutputFolder.AddFolder("Subsystems").ToFileSystemPath(), "deep");
+				_Util.AddScopeToQuery(_Query, mOutputFolder.AddFolder("Subsystems").ToFileSystemPath(), "deep");
 
 				// Include any locations that are referenced in the additional search locations file.
-				foreach (IUrl _ex in _ExternalSearchFolders)
+				foreach (IUrl _ExternalSearchFolder in _ExternalSearchFolders)
 				{
-					string _FullPath = Server.MapPath(_ex.ToString());
-					_Nq.AddScopeToQuery(_Query, _FullPath, "deep");
+					string _FullPath = Server.MapPath(_ExternalSearchFolder.ToString());
+					_Util.AddScopeToQuery(_Query, _FullPath, "deep");
 				}
 
 				// The Indexing Service returns an ADO recordset as a COM object.
@@ -320,7 +320,7 @@ namespace Service.WebHelpPlus
 			{
 				_Connection.Open();
 
-				using (OleDbCommand _CommandText = _Connection.CreateCommand())
+				using (OleDbCommand _Command = _Connection.CreateCommand())
 				{
 					string _Template =
 					@"
@@ -406,9 +406,9 @@ ORDER BY System.Search.Rank DESC
 					// text, so those clauses simply drop out.
 					string _FullQuery = string.Format(_Template,
 						EscapeQueryLiteral(searchString), _Content, _AutoMerge, _AutoSearch, _Subsystems, _ScopeFragment, _PathFragment, _ConceptsPart);
-					_CommandText.CommandText = _FullQuery;
+					_Command.CommandText = _FullQuery;
 
-					using (OleDbDataReader _Reader = _CommandText.ExecuteReader())
+					using (OleDbDataReader _Reader = _Command.ExecuteReader())
 					{
 						while (_Reader.Read())
 						{
@@ -592,19 +592,19 @@ ORDER BY System.Search.Rank DESC
 		[WebMethod]
 		public XmlDocument GetSubsystems()
 		{
-			IUrl __FileSystemAutoMergeFolderUrl = mOutputFolder.AddFolder("AutoMerge");
-			IUrl __FileSystemAutoMergeSortOrderUrl = __FileSystemAutoMergeFolderUrl.AddFile("SortOrder.xml");
+			IUrl _FileSystemAutoMergeFolderUrl = mOutputFolder.AddFolder("AutoMerge");
+			IUrl _FileSystemAutoMergeSortOrderUrl = _FileSystemAutoMergeFolderUrl.AddFile("SortOrder.xml");
 
 			// Subsystems are the folder names under AutoMerge, and each one is expected to contain
 			// *.mcwebhelp files.
 			OrderedHashSetOfString _FoundFolders = (new OrderedHashSetOfString(FileSystem.Shared.CollectFolders
-			(__FileSystemAutoMergeFolderUrl).ToFileNameStringList()));
+			(_FileSystemAutoMergeFolderUrl).ToFileNameStringList()));
 			OrderedHashSetOfString _SortOrder = (new OrderedHashSetOfString());
 
-			if (__FileSystemAutoMergeSortOrderUrl.DoesFileExist())
+			if (_FileSystemAutoMergeSortOrderUrl.DoesFileExist())
 			{
 				XPathDocument _File = new XPathDocument
-				(__FileSystemAutoMergeSortOrderUrl.ToString());
+				(_FileSystemAutoMergeSortOrderUrl.ToString());
 				foreach (XPathNavigator _Item in _File.CreateNavigator().Select("/SortOrder/Item"))
 				{
 					_SortOrder.Add(_Item.Value);
@@ -624,7 +624,7 @@ ORDER BY System.Search.Rank DESC
 				// Subsystems that are missing from both the folder set and SortOrder.xml never
 				// reach this loop.
 				_Files.AddRange(FileSystem.Shared.CollectFiles
-				(__FileSystemAutoMergeFolderUrl.AddFolder(_Subsystem), "*.mcwebhelp"));
+				(_FileSystemAutoMergeFolderUrl.AddFolder(_Subsystem), "*.mcwebhelp"));
 			}
 
 			XmlDocument _Result = (new XmlDocument(){InnerXml = ("<HelpSystem />")});

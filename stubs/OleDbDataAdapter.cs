@@ -5,9 +5,9 @@ namespace System.Data.OleDb
 	public sealed class OleDbDataAdapter
 		: IDisposable
 	{
-		public int Fill(DataSet dataSet, object adodb, string srcTable)
+		public int Fill(DataSet dataSet, object recordset, string srcTable)
 		{
-			DataTable _Table = ((DataTable)adodb).Copy();
+			DataTable _Table = ((DataTable)recordset).Copy();
 			_Table.TableName = (srcTable);
 			dataSet.Tables.Add(_Table);
 
