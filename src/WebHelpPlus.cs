@@ -216,9 +216,8 @@ namespace Service.WebHelpPlus
 				("TorbeTraSearchable = d1b5d3f0-c0b3-11cf-9a92-00a0c908dbf1 TorbeTraSearchable");
 				_Query.DefineColumn
 				("TorbeTraConcept = d1b5d3f0-c0b3-11cf-9a92-00a0c908dbf1 TorbeTraConcept");
-				string _Catalog = XmlNodeWrapper.GetAttributeString
+				_Query.Catalog = XmlNodeWrapper.GetAttributeString
 				(mHelpSystem.Root, "CatalogName", "Web");
-				_Query.Catalog = (_Catalog);
 				_Query.SortBy = ("Rank[d]");
 				_Query.Columns = ("Rank, FileName, Path, VPath, DocTitle, Characterization");
 
@@ -548,12 +547,12 @@ ORDER BY System.Search.Rank DESC
 
 			UrlList _Topics = mHelpSystem.CollectTopicsForAutoMergedConcepts(_Concepts);
 
-			XmlDocument _Result = ((XmlDocument)(new XmlDocument
+			XmlDocument _Result = (new XmlDocument
 			()
 			  {
 				InnerXml = ("<Topics />")
 			  }
-			));
+			);
 			XmlNodeWrapper.SetUrlList
 			(_Result.DocumentElement, _Topics, "Urls", mOutputFolder);
 
